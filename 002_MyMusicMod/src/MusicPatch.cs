@@ -88,12 +88,12 @@ namespace MyMusicMod
                         // weather began, which stays fixed for one weather spell; for example,
                         // tick 10000 with age 2500 and later tick 10600 with age 3100 both give
                         // 7500, so the song starts only once.
-                        int currentGameTick = Find.TickManager.TicksGame - map.weatherManager.curWeatherAge;
+                        int weatherStartTick = Find.TickManager.TicksGame - map.weatherManager.curWeatherAge;
                         
                         // 如果进入了一个全新的下雨天气周期
-                        if (lastRainWeatherTick != currentGameTick)
+                        if (lastRainWeatherTick != weatherStartTick)
                         {
-                            lastRainWeatherTick = currentGameTick;
+                            lastRainWeatherTick = weatherStartTick;
                             ForcePlaySong(__instance, "BGM_ShiMoGeZhe");
                         }
                     }
@@ -104,13 +104,13 @@ namespace MyMusicMod
                     }
 
                     // 2. 遭遇袭击检测
-                    bool isOutdoorThreatBig = map.dangerWatcher.DangerRating == StoryDanger.Deadly;
-                    if (isOutdoorThreatBig && !isRaiding)
+                    bool isDangerDeadly = map.dangerWatcher.DangerRating == StoryDanger.Deadly;
+                    if (isDangerDeadly && !isRaiding)
                     {
                         isRaiding = true;
                         ForcePlaySong(__instance, "Chen");
                     }
-                    else if (!isOutdoorThreatBig)
+                    else if (!isDangerDeadly)
                     {
                         // The flag is cleared only when danger drops below deadly, so a new deadly
                         // threat restarts the song.
