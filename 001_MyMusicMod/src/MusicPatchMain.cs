@@ -30,8 +30,7 @@ namespace MyMusicMod
             var map = Find.CurrentMap;
             if (map != null)
             {
-                var gcm = map.gameConditionManager;
-                if (gcm.ConditionIsActive(GameConditionDefOf.ToxicFallout))
+                if (map.gameConditionManager.ConditionIsActive(GameConditionDefOf.ToxicFallout))
                 {
                     __result = DefDatabase<SongDef>.GetNamed("BGM_ShiMoGeZhe");
                     return false;
