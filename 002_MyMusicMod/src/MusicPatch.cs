@@ -18,7 +18,7 @@ using System;
 namespace MyMusicMod
 {
     // ==========================================
-    // 0. 核心启动：Harmony 补丁管理器
+    // 核心启动：Harmony 补丁管理器
     // ==========================================
     [StaticConstructorOnStartup]
     public static class MusicPatchMain
@@ -33,7 +33,7 @@ namespace MyMusicMod
     }
 
     // ==========================================
-    // 1. 原版状态切换与动态触发
+    // 原版状态切换与动态触发
     // ==========================================
     [HarmonyPatch(typeof(MusicManagerPlay), "MusicUpdate")]
     public static class Patch_MusicWatcher
@@ -136,7 +136,7 @@ namespace MyMusicMod
     }
 
     // ==========================================
-    // 2. 绑定角色死亡 (注射死亡BGM)
+    // 绑定角色死亡 (注射死亡BGM)
     // ==========================================
     [HarmonyPatch(typeof(Pawn), "Kill")]
     public static class Patch_PawnDeath_Music
@@ -165,7 +165,7 @@ namespace MyMusicMod
     }
 
     // ==========================================
-    // 3. 绑定特殊信件 (例如：婴儿出生)
+    // 绑定特殊信件 (例如：婴儿出生)
     // ==========================================
     [HarmonyPatch(typeof(LetterStack), "ReceiveLetter", new Type[] { typeof(Letter), typeof(string) })]
     public static class Patch_Letter_Music
@@ -192,7 +192,7 @@ namespace MyMusicMod
     }
 
     // ==========================================
-    // 4. 绑定灵异事件 (IncidentWorker)
+    // 绑定灵异事件 (IncidentWorker)
     // ==========================================
     [HarmonyPatch(typeof(IncidentWorker), "TryExecute")]
     public static class Patch_Incident_Music
@@ -228,7 +228,7 @@ namespace MyMusicMod
     }
 
     // ==========================================
-    // 5. 高级：权重池系统
+    // 高级：权重池系统
     // ==========================================
     public static class MusicHelper
     {
